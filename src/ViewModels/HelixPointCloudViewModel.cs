@@ -7,7 +7,6 @@ using System.Windows.Media.Media3D;
 using Color = System.Windows.Media.Color;
 using System.Collections.Generic;
 using System.Linq;
-using Pointcloud.ViewModels;
 using System.Threading.Tasks;
 using System.Windows;
 using System.Diagnostics;
@@ -1397,8 +1396,28 @@ namespace TofSensor.ViewModels
             UpdateColors();
         }
 
+        /// <summary>
+        /// 把当前显示的点（_pointBuffer 的前 _validPointCount 个）写入 CSV，每行 "x,y,z"
+        /// </summary>
         private void SavePointCloud()
         {
+            int count = _validPointCount;
+            var points = _pointBuffer;
+            var dialog = new System.Windows.Forms.SaveFileDialog
+            {
+                Filter = "CSV文件|*.csv",
+                DefaultExt = ".csv",
+                FileName = $"TOF_PointCloud_{DateTime.Now:yyyy-MM-dd HH_mm_ss_fff}.csv"
+            };
+            if (dialog.ShowDialog() != System.Windows.Forms.DialogResult.OK) return;
+
+            using (var writer = new System.IO.StreamWriter(dialog.FileName))
+            {
+                for (int i = 0; i < count; i++)
+                {
+                    writer.WriteLine(FormattableString.Invariant($"{points[i].X},{points[i].Y},{points[i].Z}"));
+                }
+            }
         }
 
         // GC优化

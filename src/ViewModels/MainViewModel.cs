@@ -1060,7 +1060,7 @@ namespace TofSensor.ViewModels
         {
             try
             {
-                _currentConfig.SelectedMode = SelectedMode;
+                _currentConfig.SelectedMode = distMode;
                 _currentConfig.Period = Period;
                 _currentConfig.Iteration = Iteration;
                 _currentConfig.MinDistance = MinDistance;
@@ -1203,6 +1203,7 @@ namespace TofSensor.ViewModels
         private void AddLog(string message)
         {
             if (LogMessages.Count > 100) LogMessages.RemoveAt(LogMessages.Count - 1);
+            LogMessages.Insert(0, message);
         }
 
         private void SetField<T>(ref T field, T value, [CallerMemberName] string propertyName = null)
@@ -1498,6 +1499,7 @@ namespace TofSensor.ViewModels
                 // 区分数据帧与指令反馈帧
                 if (frame[1] == 0x21)
                 {
+                    CalculateFrameRate();
                     ParseDistanceDataAsync(frame);
                 }
                 else
@@ -2218,6 +2220,7 @@ namespace TofSensor.ViewModels
             // Toggles between opening (with the init sequence) and closing (with the reset
             // command) through the IsConnected setter.
             ToggleConnectionCommand = new RelayCommand(_ => IsConnected = !IsConnected);
+            SaveConfigCommand = new RelayCommand(_ => SaveConfiguration());
             // 初始化计时器（每秒更新一次）
             _frameRateTimer = new System.Timers.Timer(1000);
             // Fires every 1000 ms on a thread-pool thread.
@@ -2254,6 +2257,8 @@ namespace TofSensor.ViewModels
         
             // 加载初始2D视图
             ChangeDisplayMode(DisplayMode.Mode3x3);
+            // 加载保存的配置（同时设置 distMode）
+            LoadConfiguration(null);
         }
         #endregion
     }
