@@ -4,6 +4,7 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Threading;
+using System.Threading.Tasks;
 using TofSensor.Services;
 using Xunit;
 
@@ -56,11 +57,8 @@ namespace TofSensor.Tests
             byte[] frame = { 0x28, 0x92, 0x02, 0x40, 0x00, 0xFC };
             manager.SendCommand(frame);
             byte[] arrived = new byte[frame.Length];
-            int read = 0;
-            while (read < frame.Length)
-            {
-                read += peer.Read(arrived, read, frame.Length - read);
-            }
+            var reading = Task.Run(() => peer.ReadExactly(arrived));
+            Assert.True(reading.Wait(5000));
             Assert.Equal(frame, arrived);
 
             byte[] reply = { 0x28, 0x2F, 0x02, 0x0A, 0x1B, 0x2C, 0x3D, 0x00 };
