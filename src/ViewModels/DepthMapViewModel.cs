@@ -17,13 +17,14 @@ namespace TofSensor.ViewModels
         private readonly int _gridWidth;
         private readonly int _gridHeight;
         private readonly bool _isSignal;
+        private readonly ObservableCollection<SensorChannel> _channels;
         private readonly byte[] _pixels;
         private double _imageWidth;
         private double _imageHeight;
 
         public DepthMapViewModel(ObservableCollection<SensorChannel> channels, bool isSignal, int gridWidth, int gridHeight)
         {
-            Channels = channels;
+            _channels = channels;
             _isSignal = isSignal;
             _gridWidth = gridWidth;
             _gridHeight = gridHeight;
@@ -31,8 +32,6 @@ namespace TofSensor.ViewModels
             // 位图一开始就存在，页面在第一帧之前已有大小，通道网格可以建立
             DepthBitmap = new WriteableBitmap(gridWidth, gridHeight, 96, 96, PixelFormats.Gray8, null);
         }
-
-        public ObservableCollection<SensorChannel> Channels { get; }
 
         /// <summary>
         /// 页面显示的深度图（距离页）或信号图（信号页）
@@ -105,7 +104,7 @@ namespace TofSensor.ViewModels
             OnPropertyChanged(nameof(SelectedX));
             OnPropertyChanged(nameof(SelectedY));
             OnPropertyChanged(nameof(HighlightMargin));
-            SelectedChannel = Channels[channelIndex];
+            SelectedChannel = _channels[channelIndex];
         }
 
         public void ClearSelection()
