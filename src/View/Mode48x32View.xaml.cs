@@ -105,11 +105,10 @@ namespace TofSensor.View
 
         private void InitializeChannelGrid()
         {
-            // While the image has zero size, this requeues itself at Loaded priority with no retry
-            // limit, until layout gives both sides a positive size.
+            // While the image has zero size no grid is built; OnDepthImageSizeChanged builds it
+            // once layout gives both sides a positive size.
             if (DepthImage.ActualWidth <= 0 || DepthImage.ActualHeight <= 0)
             {
-                Dispatcher.BeginInvoke(new Action(InitializeChannelGrid), DispatcherPriority.Loaded);
                 return;
             }
 
@@ -342,6 +341,10 @@ namespace TofSensor.View
 
         private void OnDepthImageSizeChanged(object sender, SizeChangedEventArgs e)
         {
+            if (_isViewLoaded && _channelBorders.Count == 0 && DataContext is Mode48x32ViewModel)
+            {
+                InitializeChannelGrid();
+            }
             UpdateViewModelImageSize();
             UpdateChannelGrid();
         }

@@ -227,9 +227,8 @@ namespace TofSensor.View
             // 等待圖像實際大小就緒
             if (DepthImage.ActualWidth <= 0 || DepthImage.ActualHeight <= 0)
             {
-                // The image has no measured size yet, so retry after layout. Retries continue
-                // until both dimensions are nonzero.
-                Dispatcher.BeginInvoke(new Action(InitializeChannelGrid), DispatcherPriority.Loaded);
+                // The image has no measured size yet; OnDepthImageSizeChanged builds the grid
+                // once both dimensions are nonzero.
                 return;
             }
 
@@ -537,6 +536,10 @@ namespace TofSensor.View
 
         private void OnDepthImageSizeChanged(object sender, SizeChangedEventArgs e)
         {
+            if (_isViewLoaded && _channelBorders.Count == 0 && DataContext is Mode4x4ViewModel)
+            {
+                InitializeChannelGrid();
+            }
             UpdateViewModelImageSize();
             UpdateChannelGrid();
         }

@@ -642,18 +642,18 @@ namespace TofSensor.ViewModels
                 // 更新传感器模式
                 SensorMode = sensorMode;
 
+                // 如果未指定 pointCount，则从 sensorMode 获取
+                if (pointCount == 0)
+                {
+                    pointCount = GetPointCountFromSensorMode(sensorMode);
+                }
+
                 // 根据点数估算宽高
                 if (pointCount == 64) { width = 8; height = 8; }
                 else if (pointCount == 256) { width = 16; height = 16; }
                 else if (pointCount == 1024) { width = 32; height = 32; }
                 else if (pointCount == 1536) { width = 48; height = 32; }
                 // 否则保持当前宽高不变
-                
-                // 如果未指定 pointCount，则从 sensorMode 获取
-                if (pointCount == 0)
-                {
-                    pointCount = GetPointCountFromSensorMode(sensorMode);
-                }
 
                 if (HelixViewport == null)
                     InitializeViewport();

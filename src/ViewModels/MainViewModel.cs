@@ -100,8 +100,8 @@ namespace TofSensor.ViewModels
         private void UpdateFormatBasedOnTabAndMode(int tabIndex)
         {
             // Inside the guard, the SelectedFormatMode setter skips the tab sync but still sends
-            // the format command. Tab 2 leaves the format alone because HandleTabSelection has
-            // already sent format 1.
+            // the format command. On tab 2 HandleTabSelection has already sent format 1, and the
+            // stored format follows it, so a later Signal tab sends format 9 again.
             if (_isHandlingTabChange) return;
             _isHandlingTabChange = true;
             try
@@ -122,7 +122,11 @@ namespace TofSensor.ViewModels
                         }
                         break;
 
-                    case 2: // 3D点云                        
+                    case 2: // 3D点云
+                        if (SelectedFormatMode != "normal")
+                        {
+                            SelectedFormatMode = "normal";
+                        }
                         break;
                 }
             }
@@ -145,9 +149,9 @@ namespace TofSensor.ViewModels
                 switch (tabIndex)
                 {
                     case 0: // Distance标签页
-                        // The Is*Mode helpers call Contains on distMode, which only the
-                        // SelectedMode setter assigns. A resolution must therefore be chosen
-                        // before any tab change.
+                        // The Is*Mode helpers read distMode, which only the SelectedMode
+                        // setter assigns. Before a resolution is chosen they are all false and
+                        // the page stays as it is.
                         if (Is8x8Mode())
                         {
                             ChangeDisplayMode(DisplayMode.Mode3x3);
@@ -276,13 +280,13 @@ namespace TofSensor.ViewModels
         }
         #endregion
         private bool Is8x8Mode() =>
-            distMode.Contains("8x8") || distMode.Contains("8X8");
+            distMode != null && (distMode.Contains("8x8") || distMode.Contains("8X8"));
         private bool Is16x16Mode() =>
-            distMode.Contains("16X16") || distMode.Contains("16x16");
+            distMode != null && (distMode.Contains("16X16") || distMode.Contains("16x16"));
         private bool Is32x32Mode() =>
-            distMode.Contains("32X32")||distMode.Contains("32x32");
+            distMode != null && (distMode.Contains("32X32")||distMode.Contains("32x32"));
         private bool Is48x32Mode() =>
-            distMode.Contains("48X32")||distMode.Contains("48x32");
+            distMode != null && (distMode.Contains("48X32")||distMode.Contains("48x32"));
 
         #region 切换格式
         public ObservableCollection<string> _formatModes = new ObservableCollection<string> { "normal", "useSignal" };
@@ -894,6 +898,8 @@ namespace TofSensor.ViewModels
             };
             if (dialog.ShowDialog() == System.Windows.Forms.DialogResult.OK)
             {
+                // 先关闭正在写的旧文件和它的保存任务
+                StopSavingData();
                 SaveFilePath = dialog.FileName;
                 AddLog($"已选择保存路径: {Path.GetFileName(SaveFilePath)}");
                 
@@ -965,8 +971,8 @@ namespace TofSensor.ViewModels
                             await _csvWriter.FlushAsync();
                         }
                         
-                        // 更新计数
-                        Application.Current.Dispatcher.Invoke(() =>
+                        // 更新计数（不等待界面线程：StopSavingData 在界面线程上等待本任务）
+                        Application.Current.Dispatcher.BeginInvoke(() =>
                         {
                             SavedDataCount++;
                         });
@@ -1468,8 +1474,8 @@ namespace TofSensor.ViewModels
                     .Take(expectedFrameLength)
                     .ToArray();
 
-                // 6. 从缓冲区移除已处理数据
-                _receiveBuffer.RemoveRange(headerIndex, expectedFrameLength);
+                // 6. 从缓冲区移除已处理数据和帧头之前的无效字节
+                _receiveBuffer.RemoveRange(0, headerIndex + expectedFrameLength);
                 // The frame has already been removed from the buffer, so a frame completed during
                 // a pause is dropped, not replayed.
                 if (IsDataProcessingPaused()) return;

@@ -271,14 +271,17 @@ namespace TofSensor.Visuals
             if (!_visible || !_showAxes)
                 return;
 
+            // 軸・目盛り・ラベルは原点 (0, 0, 0) 基準で作成し、全体を Origin へ平行移動します。
+            Transform = new TranslateTransform3D(_origin.X, _origin.Y, _origin.Z);
+
             // X軸（赤色）
-            CreateAxis(_origin, new Point3D(_axisLength, 0, 0), _xAxisColor, "X");
+            CreateAxis(new Point3D(0, 0, 0), new Point3D(_axisLength, 0, 0), _xAxisColor, "X");
 
             // Y軸（緑色）
-            CreateAxis(_origin, new Point3D(0, _axisLength, 0), _yAxisColor, "Y");
+            CreateAxis(new Point3D(0, 0, 0), new Point3D(0, _axisLength, 0), _yAxisColor, "Y");
 
             // Z軸（青色）
-            CreateAxis(_origin, new Point3D(0, 0, _axisLength), _zAxisColor, "Z");
+            CreateAxis(new Point3D(0, 0, 0), new Point3D(0, 0, _axisLength), _zAxisColor, "Z");
 
             // 目盛りとラベルを作成
             if (_showTicks || _showLabels)
@@ -315,8 +318,10 @@ namespace TofSensor.Visuals
             line.Color = color;
             Children.Add(line);
 
-            // 矢印
-            CreateSimpleArrow(end, start-end, color, axisName);
+            // 矢印（軸の向きの単位ベクトル）
+            Vector3D direction = end - start;
+            direction.Normalize();
+            CreateSimpleArrow(end, direction, color, axisName);
         }
 
         /// <summary>
