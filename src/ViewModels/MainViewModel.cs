@@ -138,8 +138,6 @@ namespace TofSensor.ViewModels
         private void HandleTabSelection(int tabIndex)
         {
             if (_isHandlingTabChange) return;
-            var oldDisplayMode = displayMode;
-            var oldDistanceMode = distanceMode;
             // Only the outermost caller resumes. Nested calls see wasPaused as true and leave
             // resuming to this finally.
             bool wasPaused = _dataProcessingPaused;
@@ -1115,7 +1113,6 @@ namespace TofSensor.ViewModels
 
         private void ChangeDisplayMode(DisplayMode mode)
         {
-            var oldMode = displayMode;
             bool wasPaused = _dataProcessingPaused;
             if (!wasPaused) PauseDataProcessing();
             try
@@ -2191,7 +2188,7 @@ namespace TofSensor.ViewModels
             {
                 checkSum+=data[i];
             }
-            return (byte)(checkSum);
+            return checkSum;
         }
         /// <summary>
         /// 通过自定义通讯协议发送指令
