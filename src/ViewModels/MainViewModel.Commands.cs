@@ -15,7 +15,7 @@ namespace TofSensor.ViewModels
 
             void Enqueue(byte code, int value, string description)
             {
-                byte[] frame = new byte[] { 0x28, code, 0x02, (byte)(value & 0xff), (byte)((value >> 8) & 0xff), 0x00 };
+                byte[] frame = new byte[] { FrameHeader, code, 0x02, (byte)(value & 0xff), (byte)((value >> 8) & 0xff), 0x00 };
                 frame[5] = checkSum(frame);
                 _commandQueue.Enqueue(new TofSensorCommands { Frame = frame, Description = description });
             }

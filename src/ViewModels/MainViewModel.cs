@@ -1415,7 +1415,7 @@ namespace TofSensor.ViewModels
             while (true)
             {
                 // 1. 寻找帧头位置（0x28）
-                int headerIndex = _receiveBuffer.FindIndex(b => b == 0x28);
+                int headerIndex = _receiveBuffer.FindIndex(b => b == FrameHeader);
                 if (headerIndex < 0) break;
 
                 // 2. 必须有足够长度判断指令类型（至少3字节）
@@ -2124,18 +2124,18 @@ namespace TofSensor.ViewModels
             // Sequence is reset, then the parameter command, then start, so the parameter is
             // applied while the sensor is stopped. The two 10 ms sleeps pace the writes and block
             // the calling thread for about 20 ms.
-            byte[] resetCmd = new byte[] { 0x28, 0x9D, 0x02, 0x00, 0x00, 0xC7 };
+            byte[] resetCmd = new byte[] { FrameHeader, 0x9D, 0x02, 0x00, 0x00, 0xC7 };
             _serialManager.SendData(resetCmd, resetCmd.Length);
             System.Threading.Thread.Sleep(10);
             // spadid goes into bytes 3-4, low byte first. spadid 64 gives 0x40 0x00 and checksum
             // 0x28+0x92+0x02+0x40 = 252 = 0xFC.
-            byte[] switchSpadid = new byte[] { 0x28, 0x92, 0x02, 0x00, 0x00, 0x00 };
+            byte[] switchSpadid = new byte[] { FrameHeader, 0x92, 0x02, 0x00, 0x00, 0x00 };
             switchSpadid[3] = (byte)(spadid & 0xff);
             switchSpadid[4] = (byte)((spadid >> 8) & 0xff);
             switchSpadid[5] = checkSum(switchSpadid);
             _serialManager.SendData(switchSpadid, switchSpadid.Length);
             System.Threading.Thread.Sleep(10);
-            byte[] startWork = new byte[] { 0x28, 0x9E, 0x02, 0x00, 0x00, 0xC8 };
+            byte[] startWork = new byte[] { FrameHeader, 0x9E, 0x02, 0x00, 0x00, 0xC8 };
             _serialManager.SendData(startWork, startWork.Length);
         }
         /// <summary>
@@ -2144,18 +2144,18 @@ namespace TofSensor.ViewModels
         /// <param name="format"></param>
         private void SendsetformatCommand(int format)
         {
-            byte[] resetCmd = new byte[] { 0x28, 0x9D, 0x02, 0x00, 0x00, 0xC7 };
+            byte[] resetCmd = new byte[] { FrameHeader, 0x9D, 0x02, 0x00, 0x00, 0xC7 };
             _serialManager.SendData(resetCmd, resetCmd.Length);
             System.Threading.Thread.Sleep(10);
             // Format is 1 for "normal" and 9 for "useSignal", low byte first. Format 9 gives
             // checksum 0x28+0x94+0x02+0x09 = 199 = 0xC7.
-            byte[] resultFormat = new byte[] { 0x28, 0x94, 0x02, 0x00, 0x00, 0x00 };
+            byte[] resultFormat = new byte[] { FrameHeader, 0x94, 0x02, 0x00, 0x00, 0x00 };
             resultFormat[3] = (byte)(format & 0xff);
             resultFormat[4] = (byte)((format >> 8) & 0xff);
             resultFormat[5] = checkSum(resultFormat);
             _serialManager.SendData(resultFormat, resultFormat.Length);
             System.Threading.Thread.Sleep(10);
-            byte[] startWork = new byte[] { 0x28, 0x9E, 0x02, 0x00, 0x00, 0xC8 };
+            byte[] startWork = new byte[] { FrameHeader, 0x9E, 0x02, 0x00, 0x00, 0xC8 };
             _serialManager.SendData(startWork, startWork.Length);
         }
         /// <summary>
@@ -2163,7 +2163,7 @@ namespace TofSensor.ViewModels
         /// </summary>
         private void SendFinishWorkCommand()
         {
-            byte[] resetCmd = new byte[] { 0x28, 0x9D, 0x02, 0x00, 0x00, 0xC7 };
+            byte[] resetCmd = new byte[] { FrameHeader, 0x9D, 0x02, 0x00, 0x00, 0xC7 };
             _serialManager.SendData(resetCmd, resetCmd.Length);
             _currentState = CommunicationState.Disconnected;
             ProductState = "Disconnect";
