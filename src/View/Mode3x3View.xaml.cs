@@ -206,7 +206,7 @@ namespace TofSensor.View
                                 _infoPanelTimer.Start();
                             }
                         }
-                        catch (Exception ex)
+                        catch (Exception)
                         {
                         }
                         
@@ -226,7 +226,7 @@ namespace TofSensor.View
                     _infoPanelTimer.Stop();
                 }
             }
-            catch (Exception ex)
+            catch (Exception)
             {
             }
 
@@ -274,7 +274,7 @@ namespace TofSensor.View
                     _infoPanelTimer.Stop();
                 }
             }
-            catch (Exception ex)
+            catch (Exception)
             {
             }
         }
@@ -364,7 +364,7 @@ namespace TofSensor.View
                         _infoPanelTimer.Start();
                     }
                 }
-                catch (Exception ex)
+                catch (Exception)
                 {
                 }
                 
@@ -382,7 +382,7 @@ namespace TofSensor.View
                     _infoPanelTimer.Stop();
                 }
             }
-            catch (Exception ex)
+            catch (Exception)
             {
             }
 
@@ -410,7 +410,7 @@ namespace TofSensor.View
                     _infoPanelTimer.Stop();
                 }
             }
-            catch (Exception ex)
+            catch (Exception)
             {
             }
 
@@ -439,7 +439,7 @@ namespace TofSensor.View
                     _infoPanelTimer = null;
                 }
             }
-            catch (Exception ex)
+            catch (Exception)
             {
             }
         }

@@ -769,7 +769,6 @@ namespace TofSensor.ViewModels
             double minDist = double.MaxValue;
             double maxDist = double.MinValue;
             double totalDist = 0;
-            int validCount = 0;
             
             int processedCount = 0;
             int skipCount = 1;
@@ -1182,8 +1181,7 @@ namespace TofSensor.ViewModels
         private void UpdatePerformanceInfo()
         {
             // 更新性能信息
-            long memoryUsage = GC.GetTotalMemory(false);
-            _lastMemoryUsage = memoryUsage;
+            _lastMemoryUsage = GC.GetTotalMemory(false);
         }
         private void AddLightsToViewport()
         {
