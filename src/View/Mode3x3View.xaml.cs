@@ -32,7 +32,7 @@ namespace TofSensor.View
         private const int INFO_PANEL_DELAY_MS = 50;
         private List<Border> _channelBorders = new List<Border>();
         private int _currentHoveredChannel = -1;
-        private bool _isViewLoaded = false; // Add flag to track load state
+        private bool _isViewLoaded = false; // Tracks the load state
         private Mode3x3ViewModel _currentViewModel; // Track current ViewModel for cleanup
 
         public Mode3x3View()

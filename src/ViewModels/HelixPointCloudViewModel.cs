@@ -667,7 +667,7 @@ namespace TofSensor.ViewModels
 
                     await Task.Run(() =>
                     {
-                        // 现在传入的是实际点数，而不是原始数组长度
+                        // 传入的是实际点数，而不是原始数组长度
                         ProcessPointsFromDistancesOptimized(distances, confidences, _cancellationTokenSource.Token, pointCount);
                     });
                 }

@@ -1078,7 +1078,7 @@ namespace TofSensor.ViewModels
         }
         #endregion
 
-        #region 显示和数据处理修改
+        #region 显示和数据处理
         /// <summary>
         /// 切换显示模式
         /// </summary>
@@ -1200,7 +1200,7 @@ namespace TofSensor.ViewModels
         public readonly ObservableCollection<string> _logMessages = new ObservableCollection<string>();
         public ObservableCollection<string> LogMessages => _logMessages;
 
-        // 添加 Items 属性（MyTabControl 需要）
+        // Items 属性（MyTabControl 需要）
         public Object Items { get; set; }
 
         private void AddLog(string message)
@@ -1971,7 +1971,7 @@ namespace TofSensor.ViewModels
   
             return Math.Sqrt(1 + alpha_x * alpha_x + alpha_y * alpha_y);
         }
-        /// <summary>点云坐标映射（核心修正）</summary>
+        /// <summary>点云坐标映射</summary>
         private (int pixelX, int pixelY) GetPixelCoordinates(int pixelIndex, DisplayMode mode)
         {
             
